@@ -9,6 +9,9 @@ using G = UnityEngine.GameObject;
 
 namespace LanLab;
 
+/// <summary>What a replicated body is; sent as EntityState.Kind.</summary>
+internal enum EntityKind : byte { Prop, Weapon, Npc }
+
 /// <summary>
 /// Captures the local rig and nearby rigidbodies, and applies received state to matching local bodies;
 /// remote players and unmatched bodies are shown with passive proxies.

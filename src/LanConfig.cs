@@ -97,3 +97,6 @@ internal sealed class LanConfig {
             ? result
             : NetworkMode.Off;
 }
+
+/// <summary>Off comes first, so an unset mode is Off.</summary>
+internal enum NetworkMode { Off, Host, Client }

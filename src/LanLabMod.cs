@@ -7,6 +7,8 @@ using BoneLib.BoneMenu;
 using MelonLoader;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(LanLab.LanLabMod), "LANLab", "1.0.0", "LANLab")]
+
 namespace LanLab;
 
 public sealed class LanLabMod : MelonMod {
