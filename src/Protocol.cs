@@ -74,8 +74,7 @@ internal static class Protocol {
                 _ => null
             };
         } catch (IOException) {
-            // A cut-short datagram runs out of bytes part way through a field.
-            data = null;
+            // A cut-short datagram runs out of bytes part way through a field, and data stays null.
         }
         return data != null;
     }

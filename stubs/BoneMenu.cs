@@ -21,9 +21,9 @@ public sealed class Page {
     public Page CreatePage(string name, Color color, int maxElements, bool createLink) => Pages[name] = new Page(name, color);
 
     public Element CreateEnum(string name, Color color, Enum value, Action<Enum> callback) =>
-        Add(new ValueElement(name, color, text => callback((Enum)Enum.Parse(value.GetType(),
-            Enum.GetNames(value.GetType()).FirstOrDefault(n => n.Equals(text, StringComparison.OrdinalIgnoreCase))
-                ?? throw new ArgumentException($"{text} is not a {value.GetType().Name}.")))));
+        Add(new ValueElement(name, color, text => callback(
+            Enum.GetValues(value.GetType()).Cast<Enum>().FirstOrDefault(v => v.ToString().Equals(text, StringComparison.OrdinalIgnoreCase))
+                ?? throw new ArgumentException($"{text} is not a {value.GetType().Name}."))));
 
     public Element CreateString(string name, Color color, string value, Action<string> callback) =>
         Add(new ValueElement(name, color, callback));

@@ -85,7 +85,8 @@ public sealed class Transform : Component {
     public Vector3 position {
         get => _position;
         set {
-            foreach (var child in Children) child.position = child.position + (value - _position);
+            var moved = value - _position;
+            foreach (var child in Children) child.position = child.position + moved;
             _position = value;
         }
     }

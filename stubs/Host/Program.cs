@@ -35,13 +35,14 @@ new Thread(() => {
 
 var clock = Stopwatch.StartNew();
 while (true) {
-    while (lines.TryDequeue(out var line)) {
-        if (line == null || line.Trim() == "quit") {
+    while (lines.TryDequeue(out var read)) {
+        string? line = read?.Trim();
+        if (line == null || line == "quit") {
             mod.OnDeinitializeMelon();
             return;
         }
         try {
-            Handle(line.Trim());
+            Handle(line);
         } catch (Exception e) {
             Console.WriteLine($"Could not use \"{line}\": {e.Message}");
         }
