@@ -161,9 +161,10 @@ internal sealed class GameReplicator {
                 }
             }
             if (_rig != null) {
-                _head ??= FindDescendant(_rig, new[] { "head", "hmd" });
-                _leftHand ??= FindDescendant(_rig, new[] { "lefthand", "hand_l", "handl" });
-                _rightHand ??= FindDescendant(_rig, new[] { "righthand", "hand_r", "handr" });
+                // Unity's null check, unlike ??=, also sees parts destroyed by a level reload.
+                if (_head == null) _head = FindDescendant(_rig, new[] { "head", "hmd" });
+                if (_leftHand == null) _leftHand = FindDescendant(_rig, new[] { "lefthand", "hand_l", "handl" });
+                if (_rightHand == null) _rightHand = FindDescendant(_rig, new[] { "righthand", "hand_r", "handr" });
             }
 
             // Rebuilt on every scan. Bodies under the local rig are excluded, so the player's own

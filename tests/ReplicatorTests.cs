@@ -59,6 +59,17 @@ public class ReplicatorTests : IDisposable {
         Assert.Equal((byte)EntityKind.Npc, byName["Nullbody"].Kind);
         Assert.Equal((byte)EntityKind.Weapon, byName["Pistol"].Kind);
         Assert.Equal("held=none;ammo=7;loaded=True;firing=False", byName["Pistol"].Action);
+
+        // A level reload destroys the rig; the next scan must take the new rig's head and hands.
+        UnityEngine.Object.Destroy(_rig);
+        var rig = Place("RigManager", new Vector3(0, 0, 0));
+        Place("Head", new Vector3(0, 1.5f, 0), rig);
+        Place("Left Hand", new Vector3(-0.2f, 1, 0), rig);
+        Place("Right Hand", new Vector3(0.2f, 1, 0), rig);
+        var reloaded = _replicator.Capture(7, "me").Player;
+        Assert.Equal(new Numerics.Vector3(0, 1.5f, 0), reloaded.HeadPosition);
+        Assert.Equal(new Numerics.Vector3(-0.2f, 1, 0), reloaded.LeftHandPosition);
+        Assert.Equal(new Numerics.Vector3(0.2f, 1, 0), reloaded.RightHandPosition);
     }
 
     [Fact]
