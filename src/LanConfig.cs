@@ -1,25 +1,22 @@
 using System;
 using System.IO;
-using Stringic = System.String;
-using Intic = System.Int32;
-using Boolic = System.Boolean;
 using System.Linq;
 
 namespace LanLab;
 
 /// <summary>LAN connection settings, stored as key=value lines.</summary>
 internal sealed class LanConfig {
-    public Stringic Mode { get; set; } = nameof(NetworkMode.Off);
-    public Stringic HostAddress { get; set; } = "127.0.0.1";
-    public Intic Port { get; set; } = 27077;
-    public Stringic PlayerName { get; set; } = Environment.UserName;
-    public Intic SendRate { get; set; } = 30;
+    public string Mode { get; set; } = nameof(NetworkMode.Off);
+    public string HostAddress { get; set; } = "127.0.0.1";
+    public int Port { get; set; } = 27077;
+    public string PlayerName { get; set; } = Environment.UserName;
+    public int SendRate { get; set; } = 30;
 
     /// <summary>
     /// Returns defaults when the file is missing and writes them out, creating the folder first.
     /// Values are not validated here; Validate checks them separately.
     /// </summary>
-    public static LanConfig Load(Stringic path) {
+    public static LanConfig Load(string path) {
         if (!File.Exists(path)) {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var created = new LanConfig();
@@ -51,7 +48,7 @@ internal sealed class LanConfig {
         return config;
     }
 
-    public void Save(Stringic path) {
+    public void Save(string path) {
         // Writes to a side file first and then swaps it in, so a failed write leaves the previous
         // settings intact. The finally block removes any leftover side file.
         var temporary = path + ".tmp";
