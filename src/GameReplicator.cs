@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using Il2CppSLZ.Marrow;
 using UnityEngine;
-using G = UnityEngine.GameObject;
 
 namespace LanLab;
 
@@ -46,21 +45,19 @@ internal sealed class GameReplicator {
             _scanFrames = 0;
             RefreshRigAndBodies();
         }
-        var rootT = _rig;
         // The head falls back to the main camera, then to the rig root. The root position below
         // falls back to the head position.
-        var headT = _head != null ? _head : (Camera.main != null ? Camera.main.transform : rootT);
-        Vector3 zero = Vector3.zero;
+        var headT = _head != null ? _head : (Camera.main != null ? Camera.main.transform : _rig);
         var player = new PlayerState(
             playerId,
             playerName,
-            ToNumerics(rootT != null ? rootT.position : (headT != null ? headT.position : zero)),
-            ToNumerics(rootT != null ? rootT.rotation : Quaternion.identity),
-            ToNumerics(headT != null ? headT.position : zero),
+            ToNumerics(_rig != null ? _rig.position : (headT != null ? headT.position : Vector3.zero)),
+            ToNumerics(_rig != null ? _rig.rotation : Quaternion.identity),
+            ToNumerics(headT != null ? headT.position : Vector3.zero),
             ToNumerics(headT != null ? headT.rotation : Quaternion.identity),
-            ToNumerics(_leftHand != null ? _leftHand.position : zero),
+            ToNumerics(_leftHand != null ? _leftHand.position : Vector3.zero),
             ToNumerics(_leftHand != null ? _leftHand.rotation : Quaternion.identity),
-            ToNumerics(_rightHand != null ? _rightHand.position : zero),
+            ToNumerics(_rightHand != null ? _rightHand.position : Vector3.zero),
             ToNumerics(_rightHand != null ? _rightHand.rotation : Quaternion.identity));
 
         // Sends at most 4 bodies per snapshot, rotating through the list. With 10 bodies and the
@@ -243,7 +240,7 @@ internal sealed class GameReplicator {
     }
 
     private static GameObject CreateProxy(PrimitiveType primitive, string name, Vector3 scale, Color tint) {
-        var go = G.CreatePrimitive(primitive);
+        var go = GameObject.CreatePrimitive(primitive);
         go.name = name;
         go.transform.localScale = scale;
         var collider = go.GetComponent<Collider>();
