@@ -65,7 +65,7 @@ public sealed class LanLabMod : MelonMod {
             text = $"Hosting on UDP port {_config.Port}.";
             try {
                 var hosts = Dns.GetHostAddresses(Dns.GetHostName())
-                    .Where(ip => ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip));
+                    .Where(ip => ip.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip));
                 string ips = string.Join(", ", hosts);
                 if (ips.Length > 0) text += "\nHost IPv4: " + ips;
             } catch (SocketException) {
