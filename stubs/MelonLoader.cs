@@ -18,7 +18,6 @@ public static class MelonLogger {
     public sealed class Instance {
         private readonly string _name;
         public Instance(string name) => _name = name;
-        public void Msg(string text) => Console.WriteLine($"[{_name}] {text}");
         public void Warning(string text) => Console.WriteLine($"[{_name}] Warning: {text}");
         public void Error(string text) => Console.WriteLine($"[{_name}] Error: {text}");
     }

@@ -7,9 +7,9 @@ public class Object {
     private bool _destroyed;
     public virtual string name { get; set; } = "";
 
-    /// <summary>The live objects of that type in active GameObjects, in creation order.</summary>
+    /// <summary>The live objects of that type, in creation order.</summary>
     public static T[] FindObjectsOfType<T>() where T : Object =>
-        GameObject.Scene.Where(g => g.activeInHierarchy).SelectMany(g => g.Components.OfType<T>()).ToArray();
+        GameObject.Scene.SelectMany(g => g.Components.OfType<T>()).ToArray();
 
     /// <summary>Destroys at once; a GameObject takes its components and children with it.</summary>
     public static void Destroy(Object obj) {
@@ -35,7 +35,6 @@ public class Object {
 public sealed class GameObject : Object {
     internal static readonly List<GameObject> Scene = new();
     internal readonly List<Component> Components = new();
-    private bool _active = true;
 
     public GameObject(string name) {
         this.name = name;
@@ -44,8 +43,8 @@ public sealed class GameObject : Object {
     }
 
     public Transform transform => (Transform)Components[0];
-    public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-    public void SetActive(bool value) => _active = value;
+    // Nothing here deactivates an object, so every object in the scene is active.
+    public bool activeInHierarchy => true;
     public T? GetComponent<T>() where T : Component => Components.OfType<T>().FirstOrDefault();
 
     public T AddComponent<T>() where T : Component, new() {
@@ -70,8 +69,7 @@ public class Component : Object {
 
     /// <summary>This object and its descendants, depth first.</summary>
     public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component =>
-        transform.Hierarchy().Where(t => includeInactive || t.gameObject.activeInHierarchy)
-            .SelectMany(t => t.gameObject.Components.OfType<T>()).ToArray();
+        transform.Hierarchy().SelectMany(t => t.gameObject.Components.OfType<T>()).ToArray();
 }
 
 public sealed class Transform : Component {
@@ -121,7 +119,7 @@ public sealed class Material {
 public sealed class Texture2D : Object { }
 
 public sealed class Camera : Behaviour {
-    /// <summary>The first camera in an active GameObject, or null when there is none.</summary>
+    /// <summary>The first camera in the scene, or null when there is none.</summary>
     public static Camera? main => FindObjectsOfType<Camera>().FirstOrDefault();
 }
 
@@ -142,7 +140,7 @@ public struct AnimatorStateInfo {
     public int shortNameHash { get; set; }
 }
 
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+public enum PrimitiveType { Sphere, Capsule, Cube }
 
 public static class Time {
     /// <summary>Set by whatever runs the frames.</summary>
